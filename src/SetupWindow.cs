@@ -87,6 +87,7 @@ internal sealed class SetupWindow : Form
         };
         terms.LinkClicked += delegate { Open("https://www.radmin-vpn.com/eula/"); };
         Controls.Add(terms);
+        terms.BringToFront();
 
         var contact = new LinkLabel
         {

@@ -128,6 +128,18 @@ public sealed class SetupTests : IDisposable
     }
 
     [Fact]
+    public void LicenseLinkStandsInFrontAndOpensTheLicensePage()
+    {
+        Run(window =>
+        {
+            var terms = Get<LinkLabel>(window, "terms");
+            Assert.Same(terms, window.GetChildAtPoint(new Point(terms.Left + 4, terms.Top + 4)));
+            Click(terms);
+            WaitFor(() => Opened().Contains("https://www.radmin-vpn.com/eula/"));
+        });
+    }
+
+    [Fact]
     public void ContactLinkOpensTheContactPage()
     {
         Run(window =>
