@@ -212,7 +212,7 @@ internal sealed class SetupWindow : Form
     {
         Action wait = null;
         bool activationConfirmed = false;
-        bool keepPrimaryDisabled = false;
+        bool keepProcess = false;
         primary.Enabled = false;
         status.Text = "Opening Remote Connect…";
         try
@@ -241,7 +241,7 @@ internal sealed class SetupWindow : Form
                 {
                     // The process stays alive, so finally keeps remoteProcess and the next press
                     // waits on the same instance.
-                    keepPrimaryDisabled = true;
+                    keepProcess = true;
                     ShowRemoteRetry("Remote Connect is running without a visible window. If it stays hidden, close it before retrying.");
                 }
                 return;
@@ -275,7 +275,7 @@ internal sealed class SetupWindow : Form
         {
             // The process is released unless it is still running without a window. That keeps
             // remoteProcess null after every other outcome, so the next press starts fresh.
-            if (!keepPrimaryDisabled && remoteProcess != null)
+            if (!keepProcess && remoteProcess != null)
             {
                 remoteProcess.Dispose();
                 remoteProcess = null;
@@ -299,7 +299,7 @@ internal sealed class SetupWindow : Form
     static async Task<bool> WaitForRemoteWindow(Process process)
     {
         var timer = Stopwatch.StartNew();
-        var stablePositiveSample = TimeSpan.Zero;
+        var stableSince = TimeSpan.Zero;
         IntPtr lastHandle = IntPtr.Zero;
         while (timer.Elapsed < TimeSpan.FromSeconds(15))
         {
@@ -308,8 +308,8 @@ internal sealed class SetupWindow : Form
             // created window.
             process.Refresh();
             var handle = process.MainWindowHandle;
-            if (handle == IntPtr.Zero || handle != lastHandle) stablePositiveSample = timer.Elapsed;
-            else if (timer.Elapsed - stablePositiveSample >= TimeSpan.FromMilliseconds(850)) return true;
+            if (handle == IntPtr.Zero || handle != lastHandle) stableSince = timer.Elapsed;
+            else if (timer.Elapsed - stableSince >= TimeSpan.FromMilliseconds(850)) return true;
             lastHandle = handle;
             await Task.Delay(150);
         }
