@@ -184,7 +184,7 @@ internal sealed class SetupWindow : Form
         {
             // Install runs off the UI thread. Only after it returns does the dialog switch to the
             // join step and open the client.
-            vpnPath = await Task.Run(new Func<string>(Setup.Install));
+            vpnPath = await Task.Run(Setup.Install);
             ShowJoinStep();
             Open(vpnPath, "/show");
         }
@@ -210,8 +210,6 @@ internal sealed class SetupWindow : Form
 
     async Task RunRemoteConnect()
     {
-        Action wait = null;
-        bool activationConfirmed = false;
         bool keepProcess = false;
         primary.Enabled = false;
         status.Text = "Opening Remote Connect…";
@@ -230,7 +228,7 @@ internal sealed class SetupWindow : Form
                     throw new FileNotFoundException("Remote Connect is missing. Reopen this setup to reinstall it.");
                 remoteProcess = Setup.Start(Setup.RemotePath, "");
             }
-            activationConfirmed = await WaitForRemoteWindow(remoteProcess);
+            var activationConfirmed = await WaitForRemoteWindow(remoteProcess);
             // The form can be closed during the await, so no controls are touched after that.
             if (IsDisposed) return;
             if (!activationConfirmed)
@@ -250,8 +248,7 @@ internal sealed class SetupWindow : Form
             // The dialog is minimized while the program is open, and the exit wait runs on a
             // worker thread so the UI stays responsive.
             WindowState = FormWindowState.Minimized;
-            wait = remoteProcess.WaitForExit;
-            await Task.Run(wait);
+            await Task.Run(remoteProcess.WaitForExit);
             if (IsDisposed) return;
             // Exit code 0 counts as a normal close. Anything else is shown as a hex code with a
             // retry prompt.
@@ -398,7 +395,7 @@ internal sealed class RoundedSetupButton : Button
         if (bounds.Width <= 0 || bounds.Height <= 0) return;
         // The corner diameter is 20 px scaled by DPI, capped at the shorter side. At 144 DPI a 43
         // px tall button gets min(30, 42) = 30.
-        var diameter = (float)Math.Min(20 * graphics.DpiX / 96, Math.Min(bounds.Width, bounds.Height));
+        var diameter = Math.Min(20 * graphics.DpiX / 96, Math.Min(bounds.Width, bounds.Height));
         using (var path = new GraphicsPath())
         {
             path.AddArc(bounds.Left, bounds.Top, diameter, diameter, 180, 90);
